@@ -1,0 +1,10 @@
+namespace VoiceElements.Client
+{
+    class WeakConference : WeakClientObject
+    {
+        public WeakConference(Conference target)
+            : base(target)
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace VoiceElements.Client
+{
+    public enum CallPriority
+    {
+        Low,
+        Normal,
+        High
+    }
+}

@@ -1,0 +1,8 @@
+namespace VoiceElements.Client
+{
+    public enum DialMode
+    {
+        Queued,
+        Direct
+    }
+}

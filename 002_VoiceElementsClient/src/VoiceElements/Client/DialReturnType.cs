@@ -1,0 +1,10 @@
+namespace VoiceElements.Client
+{
+    public enum DialReturnType
+    {
+        Successful,
+        Expired,
+        ConditionNotMet,
+        Cancelled
+    }
+}

@@ -1,0 +1,11 @@
+namespace VoiceElements.Client
+{
+    using System;
+
+    public enum DialType
+    {
+        Sequential,
+        Simultaneous,
+        Single
+    }
+}

@@ -1,0 +1,11 @@
+namespace VoiceElements.Client
+{
+    public enum SuccessCriteria
+    {
+        HumanDetected,
+        MachineDetected,
+        DTMF,
+        Connected,
+        HumanOrMachineDetected
+    }
+}
