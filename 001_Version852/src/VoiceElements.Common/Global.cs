@@ -335,7 +335,7 @@ namespace VoiceElements.Common
 				// If we get here we are out of data to return (should never happen) but play it safe
 				m_EOF = true;
 
-				return 0;
+				return numRead;
 
 			}
 			catch (ElementsException ex)

@@ -72,7 +72,7 @@ namespace VoiceElements.Common
                 }
                 else
                 {
-                    newName = dirname+"\\"+ fname + DateTime.Now.ToString(".yyyyMMdd.HH.mm.ss.fff")+ fext;
+                    newName = Path.Combine(dirname, fname + DateTime.Now.ToString(".yyyyMMdd.HH.mm.ss.fff")+ fext);
                 }
                 if (File.Exists(newName))
                 {

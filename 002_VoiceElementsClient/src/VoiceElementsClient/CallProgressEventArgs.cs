@@ -9,7 +9,7 @@ namespace VoiceElements.Client
     public class CallProgressEventArgs : EventArgs
     {
         #region Protected Member Variables
-        private CallProgressEvent m_CallProgressEvent;
+        private VoiceElements.Interface.CallProgressEvent m_CallProgressEvent;
         private string m_SipMessage;
         #endregion
 
@@ -17,7 +17,7 @@ namespace VoiceElements.Client
         /// <summary>
         /// The call progress event that got thrown.
         /// </summary>
-        public CallProgressEvent CallProgressEvent 
+        public VoiceElements.Interface.CallProgressEvent CallProgressEvent 
         { 
             get
             {
@@ -39,7 +39,7 @@ namespace VoiceElements.Client
         #endregion
 
         #region Constructors
-        public CallProgressEventArgs(CallProgressEvent callProgressEvent, string sipMessage)
+        public CallProgressEventArgs(VoiceElements.Interface.CallProgressEvent callProgressEvent, string sipMessage)
         {
             m_CallProgressEvent = callProgressEvent;
             m_SipMessage = sipMessage;

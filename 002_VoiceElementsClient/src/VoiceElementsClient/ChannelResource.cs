@@ -31,7 +31,7 @@ namespace VoiceElements.Client
 
 
 
-		private CallProgress m_CallProgress = CallProgress.Default;
+		private CallProgress m_CallProgress = CallProgress.WaitForConnect;
 		/// <summary>
 		/// Gets and sets the CallProgress.Connected/CallProgress.ProgressError setting for Dialing out.
 		/// </summary>

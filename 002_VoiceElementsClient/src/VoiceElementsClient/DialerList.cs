@@ -30,7 +30,7 @@ namespace VoiceElements.Client
             List<Dialer> calls = new List<Dialer>();
             calls.Add(call);
 
-            SetDefaultProperties(calls, DialType.Simulator, CallPriority.Normal, SuccessCriteria.NotUsed, String.Empty, String.Empty);
+            SetDefaultProperties(calls, DialType.Single, CallPriority.Normal, SuccessCriteria.Connected, String.Empty, String.Empty);
         }
 
         /// <summary>
@@ -40,7 +40,7 @@ namespace VoiceElements.Client
         /// <param name="dialType">The type of dial mechanism to use.</param>
         public DialerList(List<Dialer> calls, DialType dialType)
         {
-            SetDefaultProperties(calls, dialType, CallPriority.Normal, SuccessCriteria.NotUsed, String.Empty, String.Empty);
+            SetDefaultProperties(calls, dialType, CallPriority.Normal, SuccessCriteria.Connected, String.Empty, String.Empty);
         }
 
         /// <summary>
@@ -51,7 +51,7 @@ namespace VoiceElements.Client
         /// <param name="priority">The type of priority to use.</param>
         public DialerList(List<Dialer> calls, DialType dialType, CallPriority priority)
         {
-            SetDefaultProperties(calls, dialType, priority, SuccessCriteria.NotUsed, String.Empty, String.Empty);
+            SetDefaultProperties(calls, dialType, priority, SuccessCriteria.Connected, String.Empty, String.Empty);
         }
 
         /// <summary>
@@ -196,7 +196,7 @@ namespace VoiceElements.Client
         /// <summary>
         /// This property gets the success criteria.
         /// </summary>
-        public VoiceElements.Common.SuccessCriteria SuccessCriteria
+        public SuccessCriteria SuccessCriteria
         {
             get
             {

@@ -305,7 +305,7 @@ namespace VoiceElements.Client
                         DialType dialType = m_DialerOnDeck[0].DialType;
                         switch (dialType)
                         {
-                            case DialType.Simulator:
+                            case DialType.Single:
                                 //This is a single call that needs to be dialed.
                                 ChannelResource singleResource = null;
                                 try

@@ -81,7 +81,7 @@ namespace VoiceElements.Client
 
                 if (m_DialerList.Calls[i].CallExpires <= DateTime.Now)
                 {
-                    m_DialerList.Calls[i].DialReturnType = DialReturnType.CallExpired;
+                    m_DialerList.Calls[i].DialReturnType = DialReturnType.Expired;
                     DialerQueue.Log.WriteWithId(m_DialerList.Calls[i].UniqueId.ToString(), "PhoneNumber: {0} CallExpired!", sc.m_PhoneNumber);
                 }
                 sc.OnDialComplete += new OnDialComplete(oCall_OnDialComplete);
@@ -106,7 +106,7 @@ namespace VoiceElements.Client
                 {
                     foreach (SingleCall sc in m_CallList)
                     {
-                        sc.m_Dialer.DialReturnType = DialReturnType.QueueStopped;
+                        sc.m_Dialer.DialReturnType = DialReturnType.Cancelled;
                     }
                     m_SimultaneousMRE.Set();
                 }

@@ -191,7 +191,7 @@ namespace VoiceElements.Client
                 throw new ElementsException( "SipChannel::OnCallProgressEvent() Wrong Packet Version Received!" );
 
             //deserialize the packet
-            CallProgressEvent callProgressEvent = (CallProgressEvent)vp.BinaryReader.ReadInt32();
+            VoiceElements.Interface.CallProgressEvent callProgressEvent = (VoiceElements.Interface.CallProgressEvent)vp.BinaryReader.ReadInt32();
             string sipReason = vp.ReadNullableString();
             vp.DoneReading();
 

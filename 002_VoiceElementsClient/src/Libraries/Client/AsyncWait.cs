@@ -39,7 +39,7 @@ namespace VoiceElements.Client
 			{
 				if (m_ThreadEvent.WaitOne(5000, false))
 					break;
-			} while (TelephonyServer.State == State.Connected);
+			} while (TelephonyServer.State == State.Running);
 		}
 
 		public void Dispose()

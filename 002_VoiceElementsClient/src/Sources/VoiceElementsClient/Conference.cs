@@ -209,7 +209,7 @@ namespace VoiceElements.Client
                             routableResource.SetConference(null);
                         }
 
-                        if (routableResource.ConferenceAttributes.ConfereeMode != ConfereeMode.Monitor)
+                        if (routableResource.ConferenceAttributes.ConfereeMode != ConfereeMode.ListenOnly)
                         {
                             routableResource.StopListening();
                         }

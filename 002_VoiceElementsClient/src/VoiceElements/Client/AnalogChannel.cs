@@ -1,7 +1,6 @@
 using System;
 using VoiceElements.Common;
 using VoiceElements.Interface;
-using VoiceElements.Schema;
 
 namespace VoiceElements.Client
 {

@@ -1,7 +1,6 @@
 using System;
 using VoiceElements.Common;
 using VoiceElements.Interface;
-using VoiceElements.Schema;
 
 namespace VoiceElements.Client
 {
@@ -45,7 +44,7 @@ namespace VoiceElements.Client
 		public VoiceElements.Common.TerminationCode PlayZipTone()
 		{
 			VoiceElements.Common.TerminationCode terminationCode =
-				VoiceElements.Common.TerminationCode.DroppedLine;
+				VoiceElements.Common.TerminationCode.Hangup;
 
 			// set the size
 			int bufferSize = 1024;

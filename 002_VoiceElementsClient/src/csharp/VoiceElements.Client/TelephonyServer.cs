@@ -85,7 +85,7 @@ namespace VoiceElements.Client
         public event VoiceElements.Client.ConnectionRestored ConnectionRestored;
 
         public static State State { get { return m_State; } }
-        static VoiceElements.Common.State m_State = State.Idle;
+        static VoiceElements.Common.State m_State = State.Stopped;
 
         internal static Thread MainCodeThread { get { return m_MainCodeThread; } }
         private static Thread m_MainCodeThread = null;
@@ -460,7 +460,7 @@ namespace VoiceElements.Client
         {
             lock (SyncVar)
             {
-                if (State == State.Idle)
+                if (State == State.Stopped)
                 {
                     m_State = State.Starting;
                     ThreadStart threadStart = new ThreadStart(MainCode);
@@ -615,7 +615,7 @@ namespace VoiceElements.Client
                 }
                 lock (SyncVar)
                 {
-                    m_State = State.Idle;
+                    m_State = State.Stopped;
                     StaticLog.Write("TelephonyServer::MainCode() Stopped.");
                 }
 
@@ -623,7 +623,7 @@ namespace VoiceElements.Client
             catch (Exception exp)
             {
                 StaticLog.Write("TelephonyServer::MainCode() Exception" + exp.Message + "\r\n" + exp.StackTrace);
-                m_State = State.Idle;
+                m_State = State.Stopped;
             }
             finally
             {

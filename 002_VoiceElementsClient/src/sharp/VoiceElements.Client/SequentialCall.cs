@@ -35,15 +35,15 @@ namespace VoiceElements.Client
                 //Check Call Expiration
                 if (m_DialerList.Calls[i].CallExpires <= DateTime.Now)
                 {
-                    m_DialerList.Calls[i].DialReturnType = DialReturnType.DialExpired;
+                    m_DialerList.Calls[i].DialReturnType = DialReturnType.Expired;
                     Log.WriteWithId(m_DialerList.Calls[i].UniqueId.ToString(),"PhoneNumber: {0} CallExpired!", m_DialerList.Calls[i].PhoneNumber);
                 }
 
                 //If Hangup or Stop Dial Set Remaining
                 if (prevCall)
-                    m_DialerList.Calls[i].DialReturnType = DialReturnType.HangupRemaining;
+                    m_DialerList.Calls[i].DialReturnType = DialReturnType.Cancelled;
 
-                if (m_DialerList.Calls[i].DialReturnType != DialReturnType.HangupRemaining && m_DialerList.Calls[i].DialReturnType != DialReturnType.DialExpired)
+                if (m_DialerList.Calls[i].DialReturnType != DialReturnType.Cancelled && m_DialerList.Calls[i].DialReturnType != DialReturnType.Expired)
                 {
                     //Make Sure a Port is Available
                     if (m_ChannelResource == null || m_ChannelResource.IsDisposed)
@@ -102,7 +102,7 @@ namespace VoiceElements.Client
                 lock (DialerQueue.SyncVar)
                 {
                     if (!allowCalls)
-                        m_DialerList.Calls[i].DialReturnType = DialReturnType.HangupRemaining;
+                        m_DialerList.Calls[i].DialReturnType = DialReturnType.Cancelled;
                 }
                 call.OnDialComplete += new OnDialComplete(oCall_OnDialComplete);
                 lock (m_CallList)

@@ -35,15 +35,15 @@ namespace VoiceElements.Client
                 if (m_SimultaneousMRE != null)
                     m_SimultaneousMRE.WaitOne();
                 m_Dialer.QueueStarted = m_QueueStarted;
-                if (m_Dialer.DialReturnType != DialReturnType.HangupRemaining && m_Dialer.DialReturnType != DialReturnType.DialExpired)
+                if (m_Dialer.DialReturnType != DialReturnType.Cancelled && m_Dialer.DialReturnType != DialReturnType.Expired)
                 {
-                    if (m_SuccessCriteria == SuccessCriteria.NoCpaCaller || m_SuccessCriteria == SuccessCriteria.Connected)
+                    if (m_SuccessCriteria == SuccessCriteria.Connected || m_SuccessCriteria == SuccessCriteria.Connected)
                     {
-                        m_ChannelResource.CallProgress = CallProgress.NoCpaCaller;
+                        m_ChannelResource.CallProgress = CallProgress.WaitForConnect;
                     }
                     else
                     {
-                        m_ChannelResource.CallProgress = CallProgress.FullCpa;
+                        m_ChannelResource.CallProgress = CallProgress.AnalyzeCall;
                         m_ChannelResource.CallProgressTemplate = m_Dialer.CallProgressTemplate;
                         m_ChannelResource.CallProgressOverrides = m_Dialer.CallProgressOverrides;
                     }
@@ -77,19 +77,19 @@ namespace VoiceElements.Client
                     }
                     else
                     {
-                        m_Dialer.DialResult = DialResult.StoppedByUser;
+                        m_Dialer.DialResult = DialResult.AnalysisStopped;
                     }
 
                     if (m_Dialer.StopDial)
-                        m_Dialer.DialReturnType = DialReturnType.HangupRemaining;
+                        m_Dialer.DialReturnType = DialReturnType.Cancelled;
 
                     m_DialResult = m_Dialer.DialResult;
 
                     Log.WriteWithId(m_Dialer.UniqueId.ToString(),"PhoneNumber: {0} - End Dial - CPAResult - {1}", m_Dialer.PhoneNumber, m_Dialer.DialResult.ToString());
                     switch (m_SuccessCriteria)
                     {
-                        case SuccessCriteria.Connected:
-                            if (m_DialResult == DialResult.LiveVox || m_DialResult == DialResult.HumanDetected || m_DialResult == DialResult.NoCpaCaller)
+                        case SuccessCriteria.DTMF:
+                            if (m_DialResult == DialResult.HumanDetected || m_DialResult == DialResult.HumanDetected || m_DialResult == DialResult.Connected)
                             {
                                 m_VoiceResource.Play(m_FileToPlay);
                                 int maxDigits = m_AcceptableDigits.Length;
@@ -124,8 +124,8 @@ namespace VoiceElements.Client
                                 Log.WriteWithId(m_Dialer.UniqueId.ToString(),"PhoneNumber: {0} SuccessCriteriaHumanOrMachineDetected - MET!", m_Dialer.PhoneNumber);
                             }
                             break;
-                        case SuccessCriteria.NoCpaCaller:
-                            if (m_DialResult == DialResult.LiveVox || m_DialResult == DialResult.NoCpaCaller)
+                        case SuccessCriteria.Connected:
+                            if (m_DialResult == DialResult.HumanDetected || m_DialResult == DialResult.Connected)
                             {
                                 IsSuccessful = true;
                                 Log.WriteWithId(m_Dialer.UniqueId.ToString(),"PhoneNumber: {0} SuccessCriteraConnected - MET!", m_Dialer.PhoneNumber);
@@ -158,15 +158,15 @@ namespace VoiceElements.Client
 
                     if (!IsSuccessful)
                     {
-                        m_Dialer.DialReturnType = DialReturnType.DialFailed;
+                        m_Dialer.DialReturnType = DialReturnType.ConditionNotMet;
                     }
                     else
                     {
-                        m_Dialer.DialReturnType = DialReturnType.DialSuccessful;
+                        m_Dialer.DialReturnType = DialReturnType.Successful;
                     }
                 }
 
-                if (m_Dialer.DialReturnType != DialReturnType.HangupRemaining && m_Dialer.DialReturnType != DialReturnType.DialExpired)
+                if (m_Dialer.DialReturnType != DialReturnType.Cancelled && m_Dialer.DialReturnType != DialReturnType.Expired)
                 {
                     if (m_ChannelResource.IsConnected())
                     {
