@@ -65,7 +65,15 @@ namespace VoiceElements.StandIn
             m_ServerConnection = new ServerConnection(port, Session_Connecting);
             RegisterCoreHandlers();
             RegisterCallHandlers();
+            RegisterSessionHandlers();
+            RegisterFileHandlers();
         }
+
+        /// <summary>Conferences, fax, SIP and WebRTC channel control, SIP messages and session statistics (Sessions.cs).</summary>
+        partial void RegisterSessionHandlers();
+
+        /// <summary>Server facts and settings, server-side file work, conversions and speech (Files.cs).</summary>
+        partial void RegisterFileHandlers();
 
         public int Port { get { return m_ServerConnection.Port; } }
         public string Url { get { return "tcp://127.0.0.1:" + Port; } }

@@ -273,7 +273,10 @@ namespace VoiceElements.Client
 
         public void Dispose()
         {
-            Dispose(true);
+            if (!m_IsDisposed)
+            {
+                Dispose(true);
+            }
         }
 
         protected internal virtual void Dispose(bool disposing)
