@@ -38,12 +38,39 @@ namespace Example
                 Console.WriteLine("GetDigits: {0} \"{1}\"", terminationCode, channel.VoiceResource.DigitBuffer);
                 channel.Disconnect();
                 channel.Dispose();
+
+                // The outbound dialer: queue a call; the dialer gets a channel, dials and hands it to OnDialComplete.
+                ExampleDialer dialer = new ExampleDialer("5551235");
+                telephonyServer.QueueCall(dialer);
+                dialer.Completed.WaitOne(30000);
+                telephonyServer.StopDialer();
             }
             finally
             {
                 telephonyServer.Dispose();
             }
             return 0;
+        }
+
+        class ExampleDialer : Dialer
+        {
+            public readonly System.Threading.ManualResetEvent Completed = new System.Threading.ManualResetEvent(false);
+
+            public ExampleDialer(string phoneNumber) : base(phoneNumber, "5550100")
+            {
+            }
+
+            public override void OnDialStart()
+            {
+                Console.WriteLine("Dialer: dialing {0} on {1}", PhoneNumber, DeviceName);
+            }
+
+            public override bool OnDialComplete(ChannelResource channelResource)
+            {
+                Console.WriteLine("Dialer: {0} {1}, {2}", PhoneNumber, DialResult, channelResource == null ? "no channel" : "connected on " + channelResource.DeviceName);
+                Completed.Set();
+                return channelResource != null;
+            }
         }
 
         // A PCM wave file (8 kHz, 16 bit, mono) of silence.
