@@ -23,7 +23,7 @@ namespace VoiceElements.StandIn
         public string CacheName;
         public bool AutoAssignVoiceResources = true;
         public bool SingleClientMode;
-        public int PingTimeoutInterval = 30;
+        public int PingTimeoutInterval = 30000;
         public Dictionary<string, int> CommandLevels = new Dictionary<string, int>();
         public List<string> Dnis = new List<string>();
         public List<string> WebRtcUrls = new List<string>();

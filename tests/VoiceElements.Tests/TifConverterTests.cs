@@ -18,7 +18,7 @@ namespace VoiceElements.Tests
         string P(string name) { return Path.Combine(m_Dir, name); }
 
         // One page at 204 x 98 dpi, in two strips, whose left quarter is black
-        static void Page(Tiff t, int width, int height, Compression compression, Photometric photometric)
+        internal static void Page(Tiff t, int width, int height, Compression compression, Photometric photometric)
         {
             bool gray = compression == Compression.JPEG || compression == Compression.NONE;
             t.SetField(TiffTag.SUBFILETYPE, FileType.PAGE);
@@ -78,10 +78,10 @@ namespace VoiceElements.Tests
             }
         }
 
-        [Fact]
-        public void JpgToTifKeepsSizeAndColours()
+        // A red 40 x 24 JPEG
+        internal static void RedJpeg(string file)
         {
-            using (FileStream fs = File.Create(P("in.jpg")))
+            using (FileStream fs = File.Create(file))
             {
                 jpeg_compress_struct jpeg = new jpeg_compress_struct(new jpeg_error_mgr());
                 jpeg.jpeg_stdio_dest(fs);
@@ -96,6 +96,12 @@ namespace VoiceElements.Tests
                 for (int y = 0; y < 24; y++) jpeg.jpeg_write_scanlines(new[] { red }, 1);
                 jpeg.jpeg_finish_compress();
             }
+        }
+
+        [Fact]
+        public void JpgToTifKeepsSizeAndColours()
+        {
+            RedJpeg(P("in.jpg"));
 
             TifConverter.JpgToTif(P("in.jpg"), P("out.tif"));
 

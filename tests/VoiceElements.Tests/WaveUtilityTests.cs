@@ -15,10 +15,10 @@ namespace VoiceElements.Tests
 
         string P(string name) { return Path.Combine(m_Dir, name); }
 
-        static byte[] Bytes(int count, int first) { return Enumerable.Range(first, count).Select(i => (byte)i).ToArray(); }
+        internal static byte[] Bytes(int count, int first) { return Enumerable.Range(first, count).Select(i => (byte)i).ToArray(); }
 
         // A PCM wave file (8 kHz, 16 bit, mono); a comment goes in a LIST chunk after the data, as other tools write it
-        static byte[] Wave(byte[] data, string comment = null)
+        internal static byte[] Wave(byte[] data, string comment = null)
         {
             MemoryStream ms = new MemoryStream();
             BinaryWriter bw = new BinaryWriter(ms, Encoding.ASCII);
@@ -38,7 +38,7 @@ namespace VoiceElements.Tests
         }
 
         // Checks the RIFF size and returns the bytes of the data chunk
-        static byte[] Data(string file)
+        internal static byte[] Data(string file)
         {
             byte[] b = File.ReadAllBytes(file);
             Assert.Equal(b.Length - 8, BitConverter.ToInt32(b, 4));
@@ -48,6 +48,18 @@ namespace VoiceElements.Tests
                 if (Encoding.ASCII.GetString(b, p, 4) == "data") return b.Skip(p + 8).Take(size).ToArray();
             }
             throw new Exception("no data chunk in " + file);
+        }
+
+        // VAP: 6 int header (max entries, rate, used, -, bytes used, -), then per entry offset, length, comment offset
+        internal static byte[] Vap(params byte[][] entries)
+        {
+            MemoryStream ms = new MemoryStream();
+            BinaryWriter bw = new BinaryWriter(ms);
+            foreach (int v in new[] { entries.Length, 8000, entries.Length, 0, 0, 0 }) bw.Write(v);
+            int offset = 24 + 12 * entries.Length;
+            foreach (byte[] e in entries) { bw.Write(offset); bw.Write(e.Length); bw.Write(0); offset += e.Length; }
+            foreach (byte[] e in entries) bw.Write(e);
+            return ms.ToArray();
         }
 
         [Fact]
@@ -81,16 +93,8 @@ namespace VoiceElements.Tests
         [Fact]
         public void AppendFromVapTakesEntriesInOrderAndSkipsBadIndices()
         {
-            // VAP: 6 int header (max entries, rate, used, -, bytes used, -), then per entry offset, length, comment offset
             byte[] e0 = Bytes(40, 1), e1 = Bytes(120, 50), e2 = Bytes(30, 200);
-            byte[][] entries = { e0, Wave(e1), e2 };   // an entry that is a whole wave file gives its data only
-            MemoryStream ms = new MemoryStream();
-            BinaryWriter bw = new BinaryWriter(ms);
-            foreach (int v in new[] { 3, 8000, 3, 0, 0, 0 }) bw.Write(v);
-            int offset = 24 + 12 * entries.Length;
-            foreach (byte[] e in entries) { bw.Write(offset); bw.Write(e.Length); bw.Write(0); offset += e.Length; }
-            foreach (byte[] e in entries) bw.Write(e);
-            File.WriteAllBytes(P("p.vap"), ms.ToArray());
+            File.WriteAllBytes(P("p.vap"), Vap(e0, Wave(e1), e2));   // an entry that is a whole wave file gives its data only
             File.WriteAllBytes(P("base.wav"), Wave(Bytes(10, 0)));
 
             WaveUtility.AppendFromVap(P("base.wav"), P("p.vap"), new[] { 2, 7, 0, 1, 9 });

@@ -458,6 +458,8 @@ namespace VoiceElements.Client
 
         static private void Start()
         {
+            Thread stopping = m_MainCodeThread; // a main loop still stopping (the last TelephonyServer was just disposed) must end before a new one starts
+            if ((stopping != null) && (stopping != Thread.CurrentThread) && ((State == State.StoppingImmediate) || (State == State.StoppingControlled))) stopping.Join();
             lock (SyncVar)
             {
                 if (State == State.Stopped)
@@ -2590,7 +2592,7 @@ namespace VoiceElements.Client
             vp.Serialize(fileInformation);
             vp.Serialize(comment);
             vp.DoneWriting();
-            ExecuteCommandHelper(vp.Buffer, "TelephonyClient.WaveWriteComment.FileInformation.string.Reply");
+            vp = VPacket.FromByteArray(ExecuteCommandHelper(vp.Buffer, "TelephonyClient.WaveWriteComment.FileInformation.string.Reply"), "TelephonyClient.WaveWriteComment.FileInformation.string.Reply");
             int packetVersion = vp.Version; if (packetVersion == 1) { vp.DoneReading(); return; }
             vp.DoneReading(); throw new System.Exception("TelephonyServer::WaveWriteComment() Wrong Packet Version Received From Invocation.");
         }

@@ -39,7 +39,7 @@ namespace VoiceElements.Common
                     ICMTChunkSize = br.ReadUInt32();
 
                     byte[] commentBytes = br.ReadBytes((int)ICMTChunkSize);
-                    Comment = System.Text.Encoding.ASCII.GetString(commentBytes);
+                    Comment = System.Text.Encoding.ASCII.GetString(commentBytes).TrimEnd('\0');
             }
         }
 
