@@ -256,7 +256,7 @@ namespace VoiceElements.Client
 					FileInformation fileInformation = new FileInformation();
 					try
 					{
-						if (this.TelephonyServer.CacheMode == CacheMode.None)
+						if (this.TelephonyServer.CacheMode == CacheMode.NameOnly)
 						{
 							fileInformation.FileName = value;
 							fileInformation.FileSize = 0;
@@ -428,7 +428,7 @@ namespace VoiceElements.Client
 				FileInformation fileInformation = new FileInformation();
 				try
 				{
-					if (this.TelephonyServer.CacheMode == CacheMode.None)
+					if (this.TelephonyServer.CacheMode == CacheMode.NameOnly)
 					{
 						fileInformation.FileName = stringFile;
 						fileInformation.FileSize = 0;
