@@ -45,7 +45,6 @@ namespace IpcElements
         public object UserData { get; set; }
         public MessageHandler MessageReceived { get; set; }
         public event EventHandler Closed;
-        public bool IsClosed { get { return m_Closed; } }
 
         internal Session(TcpClient tcpClient)
         {
