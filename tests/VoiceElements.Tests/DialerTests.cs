@@ -142,6 +142,7 @@ namespace VoiceElements.Tests
             try
             {
                 TestDialer dialer = new TestDialer("6003001");
+                Server.SetNumberOutcome(dialer.PhoneNumber, DialResult.MachineDetected);
                 dialer.Starting = d => Server.PressDigits(d.DeviceName, "2");
 
                 Client.QueueCall(new List<TestDialer> { dialer }, DialType.Sequential, CallPriority.Normal, SuccessCriteria.DTMF, file, "12");
@@ -176,7 +177,7 @@ namespace VoiceElements.Tests
         [Fact]
         public void ASequentialListStopsAfterTheAcceptedCall()
         {
-            List<TestDialer> dialers = Dialers("6005001", "6005002", "6005003");
+            List<TestDialer> dialers = Dialers("6005001", "6005002", "6005003", "6005004");
             dialers[1].Accept = true;
 
             Client.QueueCall(dialers, DialType.Sequential);
@@ -184,19 +185,37 @@ namespace VoiceElements.Tests
             Await(dialers[1]);
             Assert.NotNull(dialers[0].Channel);
             Assert.NotNull(dialers[1].Channel);
-            Assert.True(SpinWait.SpinUntil(() => dialers[2].DialReturnType == DialReturnType.Cancelled, 5000));
-            Assert.False(dialers[2].WasStarted);
+            foreach (TestDialer remaining in dialers.Skip(2))
+            {
+                Await(remaining);
+                Assert.Equal(DialReturnType.Cancelled, remaining.DialReturnType);
+                Assert.False(remaining.WasStarted);
+            }
         }
 
         [Fact]
-        public void ASimultaneousListHasOneWinner()
+        public void ASimultaneousListHasOneWinnerAndGivesBackTheChannelsItCounted()
         {
+            int portsInUse = DialerQueue.portsInUse;
             List<TestDialer> dialers = Dialers("6006001", "6006002", "6006003");
 
             Client.QueueCall(dialers, DialType.Simultaneous);
 
             dialers.ForEach(Await);
             Assert.Single(dialers, d => d.Channel != null);
+            // QueueChannelsToUse is held against this count.
+            Assert.True(SpinWait.SpinUntil(() => DialerQueue.portsInUse <= portsInUse, 5000));
+        }
+
+        [Fact]
+        public void AStoppedDialerDialsAgainOnTheNextQueueCall()
+        {
+            Client.StopDialer();
+            TestDialer dialer = new TestDialer("6009001");
+
+            Client.QueueCall(dialer);
+
+            Await(dialer);
         }
 
         [Fact]

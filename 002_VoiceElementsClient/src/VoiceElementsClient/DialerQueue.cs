@@ -384,7 +384,6 @@ namespace VoiceElements.Client
                                     }
                                     else
                                     {
-                                        portsInUse++;
                                         m_ResourcesOnDeck.Add(simultaneousResource);
                                         if (m_ResourcesOnDeck.Count == m_DialerOnDeck[0].Calls.Count)
                                         {

@@ -160,12 +160,19 @@ namespace VoiceElements.Client
             bool isSuccess = false;
             while (m_MonitorActive)
             {
-                foreach (SingleCall sc in m_CallList)
+                lock (DialerQueue.SyncVar)
                 {
-                    if (sc.IsSuccessful == true)
+                    if (m_CallList.Count == 0)
                     {
-                        isSuccess = true;
                         break;
+                    }
+                    foreach (SingleCall sc in m_CallList)
+                    {
+                        if (sc.IsSuccessful == true)
+                        {
+                            isSuccess = true;
+                            break;
+                        }
                     }
                 }
 
@@ -177,17 +184,20 @@ namespace VoiceElements.Client
                 {
                     int threadSleep = 0;
                     //One of the calls was successful.  We need to kill this call and all other calls in progress.
-                    foreach (SingleCall sc in m_CallList)
+                    lock (DialerQueue.SyncVar)
                     {
-                        sc.KillDial = true;
-                        if (sc.IsDialing)
+                        foreach (SingleCall sc in m_CallList)
                         {
-                            try
+                            sc.KillDial = true;
+                            if (sc.IsDialing)
                             {
-                                sc.m_ChannelResource.StopDial();
-                            }
-                            catch
-                            {
+                                try
+                                {
+                                    sc.m_ChannelResource.StopDial();
+                                }
+                                catch
+                                {
+                                }
                             }
                         }
                     }

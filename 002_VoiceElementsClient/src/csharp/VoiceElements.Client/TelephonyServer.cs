@@ -51,6 +51,7 @@ namespace VoiceElements.Client
             }
         }
         bool _IsQueueStarted = false;
+        Thread _QueueThread = null;
         private void StartDialer()
         {
             lock (SyncVar)
@@ -69,6 +70,7 @@ namespace VoiceElements.Client
                     Thread startQueueThread = new Thread(this.DialerQueue.StartQueue);
                     startQueueThread.Name = "StartQueueThread";
                     startQueueThread.Start();
+                    _QueueThread = startQueueThread;
                     _IsQueueStarted = true;
                 }
             }
@@ -76,6 +78,12 @@ namespace VoiceElements.Client
         public void StopDialer()
         {
             this.DialerQueue.StopQueue();
+            // The queue thread ends before the next QueueCall starts another.
+            if (_QueueThread != null)
+            {
+                _QueueThread.Join();
+            }
+            _IsQueueStarted = false;
         }
         public event VoiceElements.Client.NewCall NewCall;
         public event VoiceElements.Client.SessionStatsData SessionStatsData;
@@ -458,8 +466,12 @@ namespace VoiceElements.Client
 
         static private void Start()
         {
-            Thread stopping = m_MainCodeThread; // a main loop still stopping (the last TelephonyServer was just disposed) must end before a new one starts
-            if ((stopping != null) && (stopping != Thread.CurrentThread) && ((State == State.StoppingImmediate) || (State == State.StoppingControlled))) stopping.Join();
+            // A main loop still stopping (the last TelephonyServer was just disposed) must end before a new one starts.
+            Thread stopping = m_MainCodeThread;
+            if ((stopping != null) && (stopping != Thread.CurrentThread) && ((State == State.StoppingImmediate) || (State == State.StoppingControlled)))
+            {
+                stopping.Join();
+            }
             lock (SyncVar)
             {
                 if (State == State.Stopped)

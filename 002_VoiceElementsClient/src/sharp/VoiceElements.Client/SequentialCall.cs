@@ -110,7 +110,7 @@ namespace VoiceElements.Client
                     m_CallList.Add(call);
                 }
                 call.RunScript();
-                prevCall = call.ReturnValue;
+                prevCall = prevCall || call.ReturnValue;
                 if (!prevCall)
                     Log.WriteWithId(m_DialerList.Calls[i].UniqueId.ToString(),"PhoneNumber: {0} Returned false back from dial method", call.m_PhoneNumber);               
             }

@@ -37,7 +37,7 @@ namespace VoiceElements.Client
                 m_Dialer.QueueStarted = m_QueueStarted;
                 if (m_Dialer.DialReturnType != DialReturnType.Cancelled && m_Dialer.DialReturnType != DialReturnType.Expired)
                 {
-                    if (m_SuccessCriteria == SuccessCriteria.Connected || m_SuccessCriteria == SuccessCriteria.Connected)
+                    if (m_SuccessCriteria == SuccessCriteria.Connected || m_SuccessCriteria == SuccessCriteria.DTMF)
                     {
                         m_ChannelResource.CallProgress = CallProgress.WaitForConnect;
                     }
@@ -89,7 +89,7 @@ namespace VoiceElements.Client
                     switch (m_SuccessCriteria)
                     {
                         case SuccessCriteria.DTMF:
-                            if (m_DialResult == DialResult.HumanDetected || m_DialResult == DialResult.HumanDetected || m_DialResult == DialResult.Connected)
+                            if (m_DialResult == DialResult.HumanDetected || m_DialResult == DialResult.Connected)
                             {
                                 m_VoiceResource.Play(m_FileToPlay);
                                 int maxDigits = m_AcceptableDigits.Length;
@@ -205,7 +205,7 @@ namespace VoiceElements.Client
                 else
                 {
 
-                    if (m_ChannelResource.IsConnected())
+                    if (!m_ChannelResource.IsDisposed && m_ChannelResource.IsConnected())
                     {
                         try   
                         {

@@ -542,7 +542,7 @@ namespace VoiceElements.Common
 
             try
             {
-                fs.Position = baseRIFF.WaveChunkData.FilePosition + baseRIFF.WaveChunkData.ChunkDataSize + 8 + 1;        //Seek to end of data structure
+                fs.Position = baseRIFF.WaveChunkData.FilePosition + baseRIFF.WaveChunkData.ChunkDataSize + 8;        //Seek to end of data structure
 
                 if (fs.Position > fs.Length)
                 {
