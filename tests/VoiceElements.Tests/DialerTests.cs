@@ -113,6 +113,14 @@ namespace VoiceElements.Tests
             Await(busy);
             Assert.Null(busy.Channel);
             Assert.Equal(DialResult.Busy, busy.DialResult);
+
+            // dialing that fails still reaches OnDialComplete
+            TestDialer failing = new TestDialer("6001003");
+            failing.Starting = d => { throw new InvalidOperationException("the application failed"); };
+            Client.QueueCall(failing);
+            Await(failing);
+            Assert.Null(failing.Channel);
+            Assert.Equal(DialReturnType.ConditionNotMet, failing.DialReturnType);
         }
 
         [Theory]
@@ -177,6 +185,7 @@ namespace VoiceElements.Tests
         [Fact]
         public void ASequentialListStopsAfterTheAcceptedCall()
         {
+            int portsInUse = DialerQueue.portsInUse;
             List<TestDialer> dialers = Dialers("6005001", "6005002", "6005003", "6005004");
             dialers[1].Accept = true;
 
@@ -191,6 +200,8 @@ namespace VoiceElements.Tests
                 Assert.Equal(DialReturnType.Cancelled, remaining.DialReturnType);
                 Assert.False(remaining.WasStarted);
             }
+            // the cancelled items held no port of their own
+            Assert.True(SpinWait.SpinUntil(() => DialerQueue.portsInUse == portsInUse, 5000));
         }
 
         [Fact]
@@ -216,6 +227,43 @@ namespace VoiceElements.Tests
             Client.QueueCall(dialer);
 
             Await(dialer);
+        }
+
+        [Fact]
+        public void APausedQueueDialsOnceThePauseIsLifted()
+        {
+            TestDialer dialer = new TestDialer("6010001");
+            Client.DialerQueue.m_Pause = true;
+            try
+            {
+                Client.QueueCall(dialer);
+                Assert.False(dialer.Completed.Wait(1000));
+                Assert.False(dialer.WasStarted);
+            }
+            finally
+            {
+                Client.DialerQueue.m_Pause = false;
+            }
+            Await(dialer);
+        }
+
+        [Fact]
+        public void EveryQueueStopsWhenTheConnectionIsLostAndStartsAgainWhenItIsRestored()
+        {
+            TestDialer before = new TestDialer("6011001"), after = new TestDialer("6011002");
+            Client.QueueCall(before);
+            Await(before);
+            DialerQueue second = new DialerQueue();
+            new Thread(second.StartQueue).Start();
+            Assert.True(SpinWait.SpinUntil(() => second.IsAlive, 5000));
+
+            Server.DropConnections();
+
+            Assert.True(SpinWait.SpinUntil(() => !second.IsAlive, 15000), "the second queue did not stop");
+            Assert.True(SpinWait.SpinUntil(() => second.IsAlive, 15000), "the second queue did not start again");
+            second.StopQueue();
+            Client.QueueCall(after);
+            Await(after);
         }
 
         [Fact]

@@ -81,6 +81,15 @@ namespace VoiceElements.Tests
                 Assert.Equal(3, Directory.GetFiles(m_Dir).Length);
                 Assert.All(rotated, f => Assert.InRange(new FileInfo(f).Length, 1024 * 1024, 1100 * 1024));
                 Assert.InRange(new FileInfo(file).Length, 1, 1024 * 1024);
+
+                // the log can't be renamed (here it was removed): logging goes on in a new file
+                string gone = Path.Combine(m_Dir, "gone.log");
+                Log goneLog = new Log(gone);
+                File.Delete(gone);
+                for (int i = 0; i < 1100; i++) goneLog.Write(line);
+                goneLog.Write("still logging");
+                goneLog.CloseLog();
+                Assert.Contains("still logging", File.ReadAllText(gone));
             }
             finally
             {

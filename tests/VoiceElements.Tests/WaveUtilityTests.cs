@@ -84,10 +84,16 @@ namespace VoiceElements.Tests
         }
 
         [Fact]
-        public void CommentAfterOddSizedDataIsFound()
+        public void CommentAfterOddSizedDataIsFoundAndReplaced()
         {
             File.WriteAllBytes(P("x.wav"), Wave(Bytes(33, 0), "note"));
             Assert.Equal("note", WaveUtility.WaveGetComment(P("x.wav")));
+
+            // the new comment, not only ASCII, takes the old LIST chunk's place
+            WaveUtility.WaveWriteComment(P("x.wav"), "café");
+            Assert.Equal("café", WaveUtility.WaveGetComment(P("x.wav")));
+            Assert.Equal(Bytes(33, 0), Data(P("x.wav")));
+            Assert.Single(Encoding.ASCII.GetString(File.ReadAllBytes(P("x.wav"))).Split("LIST").Skip(1));
         }
 
         [Fact]
@@ -123,6 +129,12 @@ namespace VoiceElements.Tests
             Assert.Throws<ElementsException>(() => WaveUtility.Append(w, other));
             Assert.Throws<ElementsException>(() => WaveUtility.WaveGetComment(w));
             Assert.Equal(Bytes(10, 0), Data(w));
+
+            // the file can't be replaced: the error reaches the caller and the new file is removed
+            Directory.CreateDirectory(w + ".BAK/in");
+            Assert.Throws<IOException>(() => WaveUtility.WaveWriteComment(w, "kept out"));
+            Assert.Equal(Bytes(10, 0), Data(w));
+            Assert.Equal(new[] { c, other, txt, w }.Where(File.Exists).OrderBy(f => f), Directory.GetFiles(m_Dir).OrderBy(f => f));
         }
     }
 }

@@ -33,7 +33,15 @@ namespace VoiceElements.Common
 		public VapStream( string filename, int[] vapIndicies )
 		{
 			m_Stream = new FileStream(filename,FileMode.Open,FileAccess.Read,FileShare.Read);
-			this.PrepareNewStream(m_Stream,vapIndicies);
+			try
+			{
+				this.PrepareNewStream(m_Stream,vapIndicies);
+			}
+			catch
+			{
+				m_Stream.Close();
+				throw;
+			}
 		}
 
 		public override bool CanRead
@@ -314,9 +322,10 @@ namespace VoiceElements.Common
 						else
 						{
 
-							numRead += m_Stream.Read(buffer,offsetPosition,m_IndexEntryLayout.Length);
-							offsetPosition += m_IndexEntryLayout.Length;
-							remaining -= m_IndexEntryLayout.Length;
+							int segmentRead = m_Stream.Read(buffer,offsetPosition,m_IndexEntryLayout.Length);
+							numRead += segmentRead;
+							offsetPosition += segmentRead;
+							remaining -= segmentRead;
 							m_IndexEntryLayout.Length = 0;
 
 							if (m_CurrentIndex == m_Indices.Length - 1)

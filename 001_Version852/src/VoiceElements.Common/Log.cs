@@ -87,7 +87,13 @@ namespace VoiceElements.Common
                 }
                 if (!cannotDelete)
                 {
-                    File.Move(m_LogName, newName);
+                    try
+                    {
+                        File.Move(m_LogName, newName);
+                    }
+                    catch
+                    {
+                    }
                 }
                 OpenLog();
 
@@ -347,9 +353,10 @@ namespace VoiceElements.Common
                 }
             }
 
-            if (MessageLogged != null)
+            MessageLogged messageLogged = MessageLogged;
+            if (messageLogged != null)
             {
-                MessageLogged(logStr);
+                messageLogged(logStr);
             }
         }
 

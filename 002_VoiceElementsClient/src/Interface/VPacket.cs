@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 
 using VoiceElements.Common;
@@ -91,7 +94,41 @@ namespace VoiceElements.Interface
             {
                 return null;
             }
-            return new BinaryFormatter().Deserialize(new MemoryStream(data));
+            return new BinaryFormatter { Binder = new ExpectedTypesBinder() }.Deserialize(new MemoryStream(data));
+        }
+
+        // Reads back only the types that the client and the server exchange; a packet holding any other type is refused.
+        private class ExpectedTypesBinder : SerializationBinder
+        {
+            static readonly Type[] s_ExpectedTypes = { typeof(Guid), typeof(Version), typeof(List<>), typeof(Dictionary<,>), typeof(KeyValuePair<,>), typeof(object).Assembly.GetType("System.Collections.Generic.GenericEqualityComparer`1") };
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(typeName + ", " + assemblyName, ExpectedAssembly, null);
+                if (type == null || !IsExpected(type))
+                {
+                    throw new SerializationException(String.Format("VPacket::Deserialize() Unexpected type {0}.", typeName));
+                }
+                return type;
+            }
+
+            static Assembly ExpectedAssembly(AssemblyName name)
+            {
+                return name.Name == "mscorlib" ? typeof(object).Assembly : name.Name.StartsWith("VoiceElements.") ? Assembly.Load(name) : null;
+            }
+
+            static bool IsExpected(Type type)
+            {
+                if (type.IsArray)
+                {
+                    return IsExpected(type.GetElementType());
+                }
+                if (type.IsGenericType)
+                {
+                    return Array.IndexOf(s_ExpectedTypes, type.GetGenericTypeDefinition()) >= 0 && Array.TrueForAll(type.GetGenericArguments(), IsExpected);
+                }
+                return type.IsPrimitive || type == typeof(string) || Array.IndexOf(s_ExpectedTypes, type) >= 0 || type.Assembly != typeof(object).Assembly;
+            }
         }
 
         public void WriteNullableString(string s)

@@ -44,12 +44,13 @@ namespace VoiceElements.Client
         internal static TelephonyServer TelephonyServer;
         internal static int portsInUse = 0;
         internal static int portsReserved = 200;
-        internal static bool m_WiredEvents = false;
+        internal bool m_WiredEvents = false;
         #endregion
 
         #region Internal Member Variables
         internal bool m_Pause = false;
         public bool IsAlive = false;
+        Thread m_QueueThread = null;
         #endregion
 
 
@@ -88,6 +89,7 @@ namespace VoiceElements.Client
                     if (shouldFireHigh == true)
                     {
                         TelephonyServer.FireOnQueueHigh(m_QueueItems.Count);
+                        shouldFireHigh = false;
                         shouldFireLow = false;
                     }
 
@@ -247,7 +249,10 @@ namespace VoiceElements.Client
         void TelephonyServer_ConnectionRestored(object sender, ConnectionRestoredEventArgs e)
         {
                 Log.Write("TelephonyServer Connection Restored! Re-starting Queue");
-                StartQueue();
+                //The queue runs on a thread of its own, so that every other handler of the event runs too.
+                Thread restartThread = new Thread(StartQueue);
+                restartThread.Name = "StartQueueThread";
+                restartThread.Start();
         }
 
         /// <summary>
@@ -271,6 +276,13 @@ namespace VoiceElements.Client
         public void StartQueue()
         {
             Log.Write("Started Queue!");
+            //One loop at a time: the one stopped before this start ends first.
+            Thread previousQueueThread = m_QueueThread;
+            m_QueueThread = Thread.CurrentThread;
+            if (previousQueueThread != null)
+            {
+                previousQueueThread.Join();
+            }
             lock (SyncVar)
             {
                 if (IsAlive == false)
@@ -294,9 +306,17 @@ namespace VoiceElements.Client
                     Thread.Sleep(sleepTime);
                     sleep = false;
                 }
+                bool tempPause;
                 lock (SyncVar)
                 {
-                    bool tempPause = m_Pause;
+                    tempPause = m_Pause;
+                }
+                if (tempPause)
+                {
+                    //A sequential list is waiting for a port: let it take the next one.
+                    sleep = true;
+                    sleepTime = 250;
+                    continue;
                 }
                 if ((m_QueueItems.Count > 0 || m_DialerOnDeck.Count > 0))
                 {
@@ -395,17 +415,17 @@ namespace VoiceElements.Client
                                 if (m_ResourcesOnDeck.Count < m_DialerOnDeck[0].Calls.Count)
                                 {
                                     //We dont have enough ports on deck.  Release the resources we reserved.
-                                    try
+                                    for (int z = 0; z < m_ResourcesOnDeck.Count; z++)
                                     {
-                                        for (int z = 0; z < m_ResourcesOnDeck.Count; z++)
+                                        try
                                         {
                                             m_ResourcesOnDeck[z].Dispose();
                                             m_ResourcesOnDeck[z] = null;
                                         }
-                                    }
-                                    catch
-                                    {
-                                        //Just in case a resource has already been released
+                                        catch
+                                        {
+                                            //Just in case a resource has already been released
+                                        }
                                     }
                                     m_ResourcesOnDeck.Clear();
                                     sleep = true;
@@ -436,7 +456,11 @@ namespace VoiceElements.Client
                     else
                     {
                         //No dialer on deck yet.  Take the next dialer list from the queue.
-                        m_DialerOnDeck.Add(GetNextItemInQueue());
+                        DialerList nextItem = GetNextItemInQueue();
+                        if (nextItem != null)
+                        {
+                            m_DialerOnDeck.Add(nextItem);
+                        }
                     }
                 }
                 else
@@ -458,9 +482,10 @@ namespace VoiceElements.Client
             {
                 IsAlive = false;
             }
-            if (OnQueueStop != null)
+            OnQueueStop onQueueStop = OnQueueStop;
+            if (onQueueStop != null)
             {
-                OnQueueStop();
+                onQueueStop();
             }
         }
 

@@ -115,6 +115,7 @@ namespace VoiceElements.Client
                 m_SimultaneousMRE.Set();
                 }
             }
+            m_DialerQueue.OnQueueStop -= new OnQueueStop(m_DialerQueue_OnQueueStop);
         }
 
         void m_DialerQueue_OnQueueStop()

@@ -50,8 +50,8 @@ namespace VoiceElements.Client
                 GetObjectCountCount = 0;
                 GetObjectCountTelephonyServer = telephonyServer;
                 s_WeakClientObjects.ForEach(CountObjectsHeldByTelephonyServer);
+                return GetObjectCountCount;
             }
-            return GetObjectCountCount;
         }
 
         public static void CountObjectsHeldByTelephonyServer(WeakClientObject weakClientObject)

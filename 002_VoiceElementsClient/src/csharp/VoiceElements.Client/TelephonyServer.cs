@@ -326,12 +326,15 @@ namespace VoiceElements.Client
                             throw exp;
                         }
                     }
-                    try
+                    finally
                     {
-                        clientConnection.Dispose();
-                    }
-                    catch
-                    {
+                        try
+                        {
+                            clientConnection.Dispose();
+                        }
+                        catch
+                        {
+                        }
                     }
                     return true;
                 }

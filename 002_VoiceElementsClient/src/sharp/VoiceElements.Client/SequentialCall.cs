@@ -114,6 +114,8 @@ namespace VoiceElements.Client
                 if (!prevCall)
                     Log.WriteWithId(m_DialerList.Calls[i].UniqueId.ToString(),"PhoneNumber: {0} Returned false back from dial method", call.m_PhoneNumber);               
             }
+            if (m_DialerQueue != null)
+                m_DialerQueue.OnQueueStop -= new OnQueueStop(m_DialerQueue_OnQueueStop);
         }
 
         void m_DialerQueue_OnQueueStop()

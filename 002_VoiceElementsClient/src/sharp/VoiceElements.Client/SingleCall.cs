@@ -17,6 +17,7 @@ namespace VoiceElements.Client
         internal string m_FileToPlay;
         internal string m_AcceptableDigits;
         bool IsDisposed = false;
+        bool IsDialCompleted = false;
         internal bool KillDial = false;
         internal ManualResetEvent m_SimultaneousMRE = null;
         internal bool IsSuccessful;
@@ -175,12 +176,17 @@ namespace VoiceElements.Client
                             try
                             {
                                 m_ChannelResource.Disconnect();
-                                m_Dialer.OnDialComplete(null);
                             }
-                            catch { }
+                            catch (Exception e)
+                            {
+                                Log.WriteException(e, m_Dialer.UniqueId.ToString()+"PhoneNumber: {0} Disconnect failed!", m_Dialer.PhoneNumber);
+                            }
+                            IsDialCompleted = true;
+                            m_Dialer.OnDialComplete(null);
                         }
                         else
                         {
+                            IsDialCompleted = true;
                             ReturnValue = m_Dialer.OnDialComplete(m_ChannelResource);
                         }
                     }
@@ -199,6 +205,7 @@ namespace VoiceElements.Client
                         }
                         
                         ReturnValue = false;
+                        IsDialCompleted = true;
                         m_Dialer.OnDialComplete(null);
                     }
                 }
@@ -214,6 +221,7 @@ namespace VoiceElements.Client
                         catch { } 
                     }
                     ReturnValue = false;
+                    IsDialCompleted = true;
                     m_Dialer.OnDialComplete(null);
                 }
                 Log.WriteWithId(m_Dialer.UniqueId.ToString(),"PhoneNumber: {0} Returned From User. Success = {1}", m_Dialer.PhoneNumber, ReturnValue);
@@ -229,6 +237,19 @@ namespace VoiceElements.Client
                     Log.WriteException(e, m_Dialer.UniqueId.ToString()+"PhoneNumber: {0} Exception!", m_Dialer.PhoneNumber);
                 }
                 catch { }
+                // The dialer learns the outcome even when dialing failed
+                if (!IsDialCompleted)
+                {
+                    if (m_Dialer.DialReturnType == DialReturnType.Successful)
+                    {
+                        m_Dialer.DialReturnType = DialReturnType.ConditionNotMet;
+                    }
+                    try
+                    {
+                        m_Dialer.OnDialComplete(null);
+                    }
+                    catch { }
+                }
             }
             finally
             {
@@ -247,6 +268,8 @@ namespace VoiceElements.Client
             if (IsDisposed)
                 return;
             IsDisposed = true;
+            // Only a call given a channel of its own counted a port (see SequentialCall)
+            bool portCounted = m_VoiceResource != null;
             try
             {
                 Log.WriteWithId(m_Dialer.UniqueId.ToString(),"PhoneNumber: {0} Disposing.", m_Dialer.PhoneNumber);
@@ -269,17 +292,17 @@ namespace VoiceElements.Client
             catch { }
             try
             {
+                m_ChannelResource.Disconnected -= new Disconnected(m_ChannelResource_Disconnected);
+            }
+            catch { }
+            try
+            {
                 m_ChannelResource = null;
             }
             catch { }
             try
             {
                 m_VoiceResource = null;
-            }
-            catch { }
-            try
-            {
-                m_ChannelResource.Disconnected -= new Disconnected(m_ChannelResource_Disconnected);
             }
             catch { }
 
@@ -290,7 +313,8 @@ namespace VoiceElements.Client
             
             lock (DialerQueue.SyncVar)
             {
-                DialerQueue.portsInUse--;
+                if (portCounted)
+                    DialerQueue.portsInUse--;
             }
             
         }

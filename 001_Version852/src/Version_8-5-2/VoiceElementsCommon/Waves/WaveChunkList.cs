@@ -39,14 +39,14 @@ namespace VoiceElements.Common
                     ICMTChunkSize = br.ReadUInt32();
 
                     byte[] commentBytes = br.ReadBytes((int)ICMTChunkSize);
-                    Comment = System.Text.Encoding.ASCII.GetString(commentBytes).TrimEnd('\0');
+                    Comment = System.Text.Encoding.UTF8.GetString(commentBytes).TrimEnd('\0');
             }
         }
 
         internal override void Write(BinaryWriter bw)
         {
             //Byte Alignment
-            uint comment_size = (uint)Comment.Length;
+            uint comment_size = (uint)Encoding.UTF8.GetByteCount(Comment);
 
             if (comment_size % 2 != 0)
             {

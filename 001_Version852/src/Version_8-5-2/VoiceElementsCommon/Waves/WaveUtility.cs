@@ -356,7 +356,7 @@ namespace VoiceElements.Common
                 //
 
                 //Calculate Byte allignment
-                uint comment_size = (uint)comment.ToCharArray().Length;
+                uint comment_size = (uint)System.Text.Encoding.UTF8.GetByteCount(comment);
 
                 if (comment_size % 2 != 0)
                 {
@@ -409,8 +409,8 @@ namespace VoiceElements.Common
                     //this implies that we're moving the data chunk, so we need to read that
                     //in its entirety and tack it on the end
                     buf = br.ReadBytes((int)endOfDataOffset - 8);
-                    nLen = RIFFChunk.ChunkDataSize;
-                    riffSize += (uint)buf.Length;
+                    nLen = RIFFChunk.WaveChunkList.FilePosition - endOfDataOffset;
+                    riffSize = (uint)(buf.Length + nLen) + chunkSize + 8;
                 }
 
                 //Write new RIFF size plus contents
@@ -468,6 +468,8 @@ namespace VoiceElements.Common
                     }
                     catch
                     {
+                        File.Delete(filenameIn);
+                        throw;
                     }
                 }
 
