@@ -133,8 +133,6 @@ namespace VoiceElements.Common
 
 				m_CurrentIndex = 0;
 
-				m_CurrentIndex = 0;
-
 				while (m_CurrentIndex < m_Indices.Length)
 				{
 
@@ -178,11 +176,11 @@ namespace VoiceElements.Common
 						
 						m_Stream.Read(m_WaveHeader,0,100);
 						
-						if (BitConverter.ToUInt32(m_WaveHeader,0) == 0x46464952)
+						if (BitConverter.ToUInt32(m_WaveHeader,0) == WaveChunkRIFF.RIFF)
 						{
 							for (int scan=0;scan<=m_WaveHeader.Length - 8;scan++)
 							{
-								if (BitConverter.ToUInt32(m_WaveHeader,scan) == 0x61746164)
+								if (BitConverter.ToUInt32(m_WaveHeader,scan) == WaveChunkData.DATA)
 								{
 									UInt32 NewLength = BitConverter.ToUInt32(m_WaveHeader,scan+4);
 									m_IndexEntryLayout.Offset += scan + 8;
@@ -271,11 +269,11 @@ namespace VoiceElements.Common
 						
 							m_Stream.Read(m_WaveHeader,0,100);
 						
-							if (BitConverter.ToUInt32(m_WaveHeader,0) == 0x46464952)
+							if (BitConverter.ToUInt32(m_WaveHeader,0) == WaveChunkRIFF.RIFF)
 							{
 								for (int scan=0;scan<=m_WaveHeader.Length - 8;scan++)
 								{
-									if (BitConverter.ToUInt32(m_WaveHeader,scan) == 0x61746164)
+									if (BitConverter.ToUInt32(m_WaveHeader,scan) == WaveChunkData.DATA)
 									{
 										UInt32 NewLength = BitConverter.ToUInt32(m_WaveHeader,scan+4);
 										m_IndexEntryLayout.Offset += scan + 8;

@@ -557,19 +557,19 @@ namespace VoiceElements.Common
                 uint totalReadLength = 0;
                 try
                 {
-                    byte[] devNull = new byte[262144];
+                    byte[] buffer = new byte[262144];
                     int nRead = 0;
 
                     do
                     {
-                        nRead = vapFS.Read(devNull, 0, 262144);
+                        nRead = vapFS.Read(buffer, 0, 262144);
 
                         if (nRead == 0)
                             break;
 
                         totalReadLength += (uint)nRead;
 
-                        bw.Write(devNull, 0, nRead);
+                        bw.Write(buffer, 0, nRead);
 
                     } while (nRead >= 262144);
                     
