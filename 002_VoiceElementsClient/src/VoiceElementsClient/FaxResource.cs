@@ -11,7 +11,7 @@ namespace VoiceElements.Client
 	public class FaxResource : RoutableResource
 	{
 		private ChannelResource m_ChannelResource;
-		private FaxStatus m_FaxStatus;
+		public event FaxStatus FaxStatus;
 
 		private bool m_EnableFaxStatusEvents;
 		private string m_CalledSubscriberId;
@@ -77,41 +77,15 @@ namespace VoiceElements.Client
 			}
 		}
 
-		public event FaxStatus FaxStatus
-		{
-			add 
-			{
-				FaxStatus previous;
-				FaxStatus combined;
-				do 
-				{
-					previous = m_FaxStatus;
-					combined = (FaxStatus) Delegate.Combine(previous, value);
-				}
-				while ((object)previous != (object)System.Threading.Interlocked.CompareExchange(ref m_FaxStatus, combined, previous));
-			}
-			remove
-			{
-				FaxStatus previous;
-				FaxStatus remaining;
-				do 
-				{
-					previous = m_FaxStatus;
-					remaining = (FaxStatus) Delegate.Remove(previous, value);
-				}
-				while ((object)previous != (object)System.Threading.Interlocked.CompareExchange(ref m_FaxStatus, remaining, previous));
-			}
-		}
-
 		internal void FaxResourceLink_FaxStatus(VoiceElements.Interface.FaxStatusEventArgs e)
 		{
 			e.OK = true;
 			try
 			{
-				if (m_FaxStatus != null)
+				if (FaxStatus != null)
 				{
 					FaxStatusEventArgs faxStatusEventArgs = new FaxStatusEventArgs(e);
-					m_FaxStatus(this, faxStatusEventArgs);
+					FaxStatus(this, faxStatusEventArgs);
 				}
 			}
 			catch (Exception ex)
