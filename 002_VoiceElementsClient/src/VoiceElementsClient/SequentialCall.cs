@@ -131,7 +131,6 @@ namespace VoiceElements.Client
             lock (DialerQueue.SyncVar)
             {
                 m_CallList.Remove(singleCall);
-                int calls = m_CallList.Count;
             }
         }
     }

@@ -183,7 +183,6 @@ namespace VoiceElements.Client
                 }
                 else
                 {
-                    int threadSleep = 0;
                     //One of the calls was successful.  We need to kill this call and all other calls in progress.
                     lock (DialerQueue.SyncVar)
                     {
@@ -202,7 +201,6 @@ namespace VoiceElements.Client
                             }
                         }
                     }
-                    threadSleep++;
                     m_MonitorActive = false;
                 }
             }

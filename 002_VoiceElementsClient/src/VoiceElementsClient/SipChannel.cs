@@ -1008,7 +1008,7 @@ namespace VoiceElements.Client
         public SipStatusCode Refer( SipChannel sipChannel )
         {
             //default to an extreme failure
-            SipStatusCode returnValue = (SipStatusCode)( -1 );
+            SipStatusCode returnValue = SipStatusCode.UnknownSipStatusCode;
 
             //create buffer
             VPacket vp = new VPacket( this.TelephonyLinkInfo.Guid, 1024, "SipChannel.Refer.SipChannel.Invoke", 1 );
@@ -1116,7 +1116,7 @@ namespace VoiceElements.Client
         public SipStatusCode Reinvite( SipChannel sipChannel )
         {
             //default to an extreme failure
-            SipStatusCode returnValue = (SipStatusCode)(-1);
+            SipStatusCode returnValue = SipStatusCode.UnknownSipStatusCode;
             
             VPacket vp = new VPacket( this.TelephonyLinkInfo.Guid, 1024, "SipChannel.Reinvite.SipChannel.Invoke", 1 );
             vp.Serialize( sipChannel.TelephonyLinkInfo );
@@ -1159,7 +1159,7 @@ namespace VoiceElements.Client
         public SipStatusCode ReinviteHome()
         {
             //default to an extreme failure
-            SipStatusCode returnValue = (SipStatusCode)( -1 );
+            SipStatusCode returnValue = SipStatusCode.UnknownSipStatusCode;
 
             VPacket vp = new VPacket( this.TelephonyLinkInfo.Guid, 1024, "SipChannel.ReinviteHome.Invoke", 1 );
             vp.DoneWriting();
@@ -1194,7 +1194,7 @@ namespace VoiceElements.Client
         public SipStatusCode ReinviteRefresh()
         {
             //default to an extreme failure
-            SipStatusCode returnValue = (SipStatusCode)( -1 );
+            SipStatusCode returnValue = SipStatusCode.UnknownSipStatusCode;
 
             VPacket vp = new VPacket( this.TelephonyLinkInfo.Guid, 1024, "SipChannel.ReinviteRefresh.Invoke", 1 );
             vp.DoneWriting();
@@ -1351,7 +1351,7 @@ namespace VoiceElements.Client
         private SipStatusCode ChangeAudio( String host, int port, int rtpType, int streamDuplex, int rfc2833, int packetTime )
         {
             //default to an extreme failure
-            SipStatusCode returnValue = (SipStatusCode)(-1);
+            SipStatusCode returnValue = SipStatusCode.UnknownSipStatusCode;
 
             VPacket vp = new VPacket( this.TelephonyLinkInfo.Guid, 1024, "SipChannel.ChangeAudio.Invoke", 1 );
             vp.WriteNullableString( host );
@@ -1455,7 +1455,7 @@ namespace VoiceElements.Client
             outputSdp = null;
 
             //default to an extreme failure
-            SipStatusCode returnValue = (SipStatusCode)(-1);
+            SipStatusCode returnValue = SipStatusCode.UnknownSipStatusCode;
 
             //create buffer
             VPacket vp = new VPacket( this.TelephonyLinkInfo.Guid, 1024, "SipChannel.SendMessageRequest.Invoke", 1 );
@@ -1518,7 +1518,7 @@ namespace VoiceElements.Client
             outputSdp = null;
 
             //default to an extreme failure
-            SipStatusCode returnValue = (SipStatusCode)(-1);
+            SipStatusCode returnValue = SipStatusCode.UnknownSipStatusCode;
 
             //create buffer
             VPacket vp = new VPacket( this.TelephonyLinkInfo.Guid, 1024, "SipChannel.SendMessageRequest.Invoke", 1 );

@@ -18,7 +18,7 @@ namespace VoiceElements.Client
     public class TelephonyServer : ClientObject
     {
         private License license = null;
-        public static Log StaticLog = new Log(String.Format("TelephonyServer.Static.log"));
+        public static Log StaticLog = new Log("TelephonyServer.Static.log");
         private static int s_ServerCount = 0;
         private static int s_ServerLogCount = 0;
         private static object s_SyncVar = new object();
@@ -2534,10 +2534,10 @@ namespace VoiceElements.Client
                 fileInformationArray[i] = new FileInformation(inputFiles[i], this.m_CacheMode);
             }
             size += (outputFile.Length * 2) + 16;
-            FileInformation oneOfTheFileInformation = new FileInformation(outputFile, this.m_CacheMode);
+            FileInformation outFileInformation = new FileInformation(outputFile, this.m_CacheMode);
             VPacket vp = new VPacket(this.Guid, size, "TelephonyServer.WaveConcat.FileInformation[].FileInformation.Invoke", 1);
             vp.Serialize(fileInformationArray);
-            vp.Serialize(oneOfTheFileInformation);
+            vp.Serialize(outFileInformation);
             vp.DoneWriting();
             byte[] data = ExecuteCommandHelper(vp.Buffer, "TelephonyServer::WaveConcat()");
             vp = VPacket.FromByteArray(data, "TelephonyClient.WaveConcat.FileInformation[].FileInformation.Reply");
@@ -2945,9 +2945,9 @@ namespace VoiceElements.Client
             {
                 singleChannel = GetChannel();
             }
-            catch(Exception exceptionMessage)
+            catch(Exception exp)
             {
-                throw exceptionMessage;
+                throw exp;
             }
             
             SequentialCall singleCall = new SequentialCall();

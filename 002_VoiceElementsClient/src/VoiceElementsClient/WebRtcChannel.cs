@@ -134,15 +134,15 @@ namespace VoiceElements.Client
                 throw new ElementsException("WebRtcChannel::OnCallProgressEvent() Wrong Packet Version Received!");
             }
 
-            // Get the call progress event and the call id from the packet
+            // Get the call progress event and the SIP message from the packet
             VoiceElements.Interface.CallProgressEvent callProgressEvent = (VoiceElements.Interface.CallProgressEvent)(vp.BinaryReader.ReadInt32());
 
-            string callId = vp.ReadNullableString();
+            string sipMessage = vp.ReadNullableString();
 
             vp.DoneReading();
 
             // Fire off the event args
-            CallProgressEventArgs callProgressEventArgs = new CallProgressEventArgs(callProgressEvent, callId);
+            CallProgressEventArgs callProgressEventArgs = new CallProgressEventArgs(callProgressEvent, sipMessage);
             try
             {
                 WaitCallback waitCallback = new WaitCallback(WebRtcChannel_CallProgressEventThread);
@@ -154,7 +154,7 @@ namespace VoiceElements.Client
                 vp = new VPacket(TelephonyLinkInfo.Guid, 1024, "WebRtcChannel.CallProgress.Reply", 1);
 
                 // Write the default
-                vp.BinaryWriter.Write((int)0);
+                vp.BinaryWriter.Write(0);
 
                 vp.DoneWriting();
             }
@@ -205,7 +205,7 @@ namespace VoiceElements.Client
                 vp = new VPacket(TelephonyLinkInfo.Guid, 1024, "WebRtcChannel.CustomMessage.Reply", 1);
 
                 // Write the default
-                vp.BinaryWriter.Write((int)0);
+                vp.BinaryWriter.Write(0);
 
                 vp.DoneWriting();
             }
@@ -255,7 +255,7 @@ namespace VoiceElements.Client
                 vp = new VPacket(TelephonyLinkInfo.Guid, 1024, "WebRtcChannel.Challenge.Reply", 1);
 
                 // Write the default
-                vp.BinaryWriter.Write((int)0);
+                vp.BinaryWriter.Write(0);
 
                 vp.DoneWriting();
             }
@@ -550,7 +550,7 @@ namespace VoiceElements.Client
         }
         public SipStatusCode Refer(WebRtcChannel WebRtcChannel)
         {
-            SipStatusCode sipStatusCode = unchecked((SipStatusCode)(-1));
+            SipStatusCode sipStatusCode = SipStatusCode.UnknownSipStatusCode;
             VPacket vp = new VPacket(this.TelephonyLinkInfo.Guid, 1024, "WebRtcChannel.Refer.WebRtcChannel.Invoke", 1);
             vp.Serialize(WebRtcChannel.TelephonyLinkInfo);
             vp.DoneWriting();
@@ -615,7 +615,7 @@ namespace VoiceElements.Client
         /// </summary>
         public SipStatusCode Reinvite(WebRtcChannel WebRtcChannel)
         {
-            SipStatusCode sipStatusCode = unchecked((SipStatusCode)(-1));
+            SipStatusCode sipStatusCode = SipStatusCode.UnknownSipStatusCode;
             VPacket vp = new VPacket(this.TelephonyLinkInfo.Guid, 1024, "WebRtcChannel.Reinvite.WebRtcChannel.Invoke", 1);
             vp.Serialize(WebRtcChannel.TelephonyLinkInfo);
             vp.DoneWriting();
@@ -644,7 +644,7 @@ namespace VoiceElements.Client
         /// </summary>
         public SipStatusCode ReinviteHome()
         {
-            SipStatusCode sipStatusCode = unchecked((SipStatusCode)(-1));
+            SipStatusCode sipStatusCode = SipStatusCode.UnknownSipStatusCode;
             VPacket vp = new VPacket(this.TelephonyLinkInfo.Guid, 1024, "WebRtcChannel.ReinviteHome.Invoke", 1);
             vp.DoneWriting();
 
@@ -670,7 +670,7 @@ namespace VoiceElements.Client
         /// </summary>
         public SipStatusCode ReinviteRefresh()
         {
-            SipStatusCode sipStatusCode = unchecked((SipStatusCode)(-1));
+            SipStatusCode sipStatusCode = SipStatusCode.UnknownSipStatusCode;
             VPacket vp = new VPacket(this.TelephonyLinkInfo.Guid, 1024, "WebRtcChannel.ReinviteRefresh.Invoke", 1);
             vp.DoneWriting();
 
@@ -722,7 +722,7 @@ namespace VoiceElements.Client
         }
         SipStatusCode ChangeAudio(string host, int port, int rtpType, int streamDuplex, int rfc2833, int packetTime)
         {
-            SipStatusCode sipStatusCode = unchecked((SipStatusCode)(-1));
+            SipStatusCode sipStatusCode = SipStatusCode.UnknownSipStatusCode;
             VPacket vp = new VPacket(this.TelephonyLinkInfo.Guid, 1024, "WebRtcChannel.ChangeAudio.Invoke", 1);
             vp.WriteNullableString(host);
             vp.BinaryWriter.Write(port);
