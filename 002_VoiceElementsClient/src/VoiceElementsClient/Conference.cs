@@ -268,9 +268,9 @@ namespace VoiceElements.Client
         private void FireConferenceChanged()
         {
             ThreadStart ts = new ThreadStart(ConferenceChangedThread);
-            Thread watchDogThread = new Thread(ts);
-            watchDogThread.Name = "ConferenceChangedWorker";
-            watchDogThread.Start();
+            Thread workerThread = new Thread(ts);
+            workerThread.Name = "ConferenceChangedWorker";
+            workerThread.Start();
         }
 
         private void ConferenceChangedThread()

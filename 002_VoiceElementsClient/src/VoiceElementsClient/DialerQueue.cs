@@ -344,9 +344,9 @@ namespace VoiceElements.Client
                                     sc.m_DialerList = m_DialerOnDeck[0];
                                     sc.m_QueueStarted = DateTime.Now;
                                     sc.m_DialerQueue = this;
-                                    Thread simulatorThread = new Thread(sc.RunScript);
-                                    simulatorThread.Name = "SingleCall";
-                                    simulatorThread.Start();
+                                    Thread singleThread = new Thread(sc.RunScript);
+                                    singleThread.Name = "SingleCall";
+                                    singleThread.Start();
                                     m_DialerOnDeck.Clear();
                                 }
                                 else

@@ -111,8 +111,8 @@ namespace VoiceElements.Client
                     return;
                 }
 
-                Version cli = telephonyServer.GetServerVersion();
-                if (cli.Major == 1)
+                Version serverVersion = telephonyServer.GetServerVersion();
+                if (serverVersion.Major == 1)
                 {
                     Trace.WriteLine("WeakClientObject::PingAction Skipped For Unsupported Server.");
                     return;
